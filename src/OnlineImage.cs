@@ -12,7 +12,8 @@ using System.Text.Json;
 internal static class OnlineImage
 {
     private sealed record PublishedImage(string Version, string FileName, long Bytes);
-    private static readonly Uri Site = new("https://images.example/");
+    /// Set from Installer:ReleaseSite at start.
+    internal static Uri Site { get; set; } = new("https://images.example/");
     /// <summary>
     /// Redirects are not followed, so a 3xx reply fails the status check. Per-request tokens
     /// replace the client timeout, and the 64 KiB cap limits only buffered bodies such as the

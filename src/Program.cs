@@ -39,7 +39,10 @@ public class Program
         builder.Services.AddSingleton(services => new Installer(staging,
             services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping,
             services.GetRequiredService<ILogger<Installer>>()));
+        if (builder.Configuration["Installer:ReleaseSite"] is { } releaseSite) OnlineImage.Site = new(releaseSite);
         var app = builder.Build();
+        // Creates and empties the stage at start rather than at the first request.
+        app.Services.GetRequiredService<Installer>();
 
         app.Use(async (context, next) =>
         {
@@ -60,7 +63,13 @@ public class Program
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
-            await next(context);
+            // Refusals the user can correct answer 400 with their message, which the page shows.
+            try { await next(context); }
+            catch (InstallerException refusal)
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                await context.Response.WriteAsJsonAsync(new { error = refusal.Message });
+            }
         });
         var files = new Microsoft.Extensions.FileProviders.ManifestEmbeddedFileProvider(typeof(Program).Assembly, "wwwroot");
         // Default files must precede static files so that a request for / is rewritten to an
