@@ -12,7 +12,7 @@ app.MapGet("/api/releases/latest-image", () =>
     var latest = Directory.EnumerateDirectories(folder)
         .Select(path => (Path: path, Version: Version.TryParse(Path.GetFileName(path).TrimStart('v', 'V'), out var version) ? version : null))
         .Where(entry => entry.Version is not null)
-        .MaxBy(entry => entry.Version);
+        .OrderByDescending(entry => entry.Version).FirstOrDefault();
     var image = latest.Path is null ? null : new DirectoryInfo(latest.Path).EnumerateFiles().FirstOrDefault(file =>
         file.Name.EndsWith(".img") || file.Name.EndsWith(".img.gz") || file.Name.EndsWith(".img.xz"));
     return image is null ? Results.NoContent()
