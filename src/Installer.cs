@@ -245,14 +245,14 @@ internal sealed partial class Installer
       foreach (var sector in (int[])[512, 4096])
          if (header.Length >= sector + 92 && header.Slice(sector, 8).SequenceEqual("EFI PART"u8))
             return sector;
-      var protective = false;
+      var used = false;
       for (var index = 0; index < 4; ++index)
       {
          var type = header[446 + index * 16 + 4];
          if (type == 0xee) throw new InstallerException("The image has a protective MBR but its GPT header is missing.");
-         protective |= type != 0;
+         used |= type != 0;
       }
-      if (protective) return 512;
+      if (used) return 512;
       throw new InstallerException("The image does not contain a disk partition table.");
    }
 
@@ -264,9 +264,9 @@ internal sealed partial class Installer
          // Offset 32 of a GPT header is the backup header LBA, and offset 48 is the last usable
          // LBA. For 1 GiB at 512 bytes (2097152 sectors), a backup at 2097151 and last usable at
          // 2097118 pass.
-         var first = BinaryPrimitives.ReadUInt64LittleEndian(header.Slice(sectorSize + 32, 8));
+         var backup = BinaryPrimitives.ReadUInt64LittleEndian(header.Slice(sectorSize + 32, 8));
          var last = BinaryPrimitives.ReadUInt64LittleEndian(header.Slice(sectorSize + 48, 8));
-         return first < sectors && first > last;
+         return backup < sectors && backup > last;
       }
       for (var index = 0; index < 4; ++index)
       {
