@@ -478,12 +478,12 @@ internal sealed partial class Installer
          var pinned = $"/proc/{Environment.ProcessId}/fd/{locked.DangerousGetHandle()}";
          // stat prints the device numbers in hex. For example, "8:10" parses to major 8 and minor
          // 16 and must equal the recorded "8:16".
-         var sys = (await RunAsync("/bin/stat", ["-L", "--format", "%t:%T", "--", pinned], ct))
+         var numbers = (await RunAsync("/bin/stat", ["-L", "--format", "%t:%T", "--", pinned], ct))
             .Trim().Split(':');
-         if (sys.Length != 2 || !uint.TryParse(sys[0], NumberStyles.HexNumber, null, out var major) ||
-               !uint.TryParse(sys[1], NumberStyles.HexNumber, null, out var minor) ||
-               $"{major}:{minor}" != disk.DeviceNumber || (await DisksAsync(ct))
-                  .Any(current => current.Id == disk.Id) == false)
+         if (numbers.Length != 2 || !uint.TryParse(numbers[0], NumberStyles.HexNumber, null, out var major) ||
+               !uint.TryParse(numbers[1], NumberStyles.HexNumber, null, out var minor) ||
+               $"{major}:{minor}" != disk.DeviceNumber || !(await DisksAsync(ct))
+                  .Any(current => current.Id == disk.Id))
             throw new InstallerException("The target changed after selection. Select the disk again.");
          var staged = new FileInfo(_imagePath);
          // Only the size is compared with the uploaded size here. The content is checked by the
