@@ -117,7 +117,7 @@ internal sealed partial class Installer
    {
       if (!await _operation.WaitAsync(0, ct))
          throw new InstallerException("Another installer operation is in progress.");
-      var staged = _imagePath + ".part";
+      var partial = _imagePath + ".part";
       try
       {
          var limit = UploadLimit();
@@ -132,7 +132,7 @@ internal sealed partial class Installer
          (long Length, string Sha256) upload;
          {
             // The inner block disposes the file before it is reopened for decompression.
-            await using var output = File.Create(staged, BufferSize);
+            await using var output = File.Create(partial, BufferSize);
             upload = await ReadImageAsync(source, output, length, ct);
          }
          if (upload.Length != length) throw new InstallerException("The image upload was incomplete.");
@@ -146,7 +146,7 @@ internal sealed partial class Installer
          var header = new byte[8 * 1024];
          (long Length, string Sha256) expanded = (0, "");
          var sectorSize = 0;
-         await WithImageAsync(staged, compression, async target =>
+         await WithImageAsync(partial, compression, async target =>
          {
             // The header is passed back as initial data below, so the expanded hash and length
             // still cover the whole decompressed stream.
@@ -160,7 +160,7 @@ internal sealed partial class Installer
             throw new InstallerException("The image is incomplete or has an invalid partition table.");
          // Promotion happens only after every check, so a rejected upload never replaces the
          // current staged image.
-         File.Move(staged, _imagePath, overwrite: true);
+         File.Move(partial, _imagePath, overwrite: true);
          // A fresh id per upload makes StartAsync reject requests that still name an earlier
          // image.
          _image = new Image(Guid.NewGuid().ToString("N"), name, length, expanded.Length, upload.Sha256,
@@ -176,7 +176,7 @@ internal sealed partial class Installer
       }
       finally
       {
-         File.Delete(staged);
+         File.Delete(partial);
          _operation.Release();
       }
    }
@@ -561,7 +561,7 @@ internal sealed partial class Installer
             var character = buffer[index];
             if (character is not '\n' and not '\r')
             {
-               if (line.Length < 1024) line.Append(buffer[index]);
+               if (line.Length < 1024) line.Append(character);
                continue;
             }
             if (line.Length == 0) continue;
